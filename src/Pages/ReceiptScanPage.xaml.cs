@@ -39,7 +39,7 @@ public partial class ReceiptScanPage
 
             await SetBusyAsync(true, "Yükleniyor…");
             await using var stream = await photo.OpenReadAsync();
-            var upload = await _api.UploadReceiptImageAsync(stream, photo.FileName ?? "receipt.jpg");
+            var upload = await _api.UploadReceiptImageAsync(stream, photo.FileName ?? "receipt.jpg", photo.ContentType);
             if (!upload.Success || upload.Data is null)
             {
                 StatusLabel.Text = upload.ErrorMessage ?? "Yükleme başarısız.";

@@ -49,7 +49,7 @@ public sealed class DeviceHost : IDisposable
         DispatcherProvider.SetCurrent(Ui);
 
         Ui.Invoke(StartApp);
-        _refresh = new Timer(_ => Ui.Dispatch(Refresh), null, 0, 100);
+        _refresh = new Timer(_ => Ui.Dispatch(() => Refresh()), null, 0, 100);
     }
 
     public UiThread Ui { get; }
@@ -89,7 +89,7 @@ public sealed class DeviceHost : IDisposable
     }
 
     /// <summary>Gives each page that shows a handler and its Appearing; prints the screen when it changes.</summary>
-    private void Refresh()
+    private bool Refresh()
     {
         if (_window.Page is Shell { CurrentItem.CurrentItem.CurrentItem: IShellContentController content })
             content.GetOrCreateContent();
@@ -111,6 +111,7 @@ public sealed class DeviceHost : IDisposable
         _shown.AddRange(shown);
         if (changed)
             _output(ScreenText());
+        return changed;
     }
 
     private void Attach(VisualElement element, IViewHandler handler)
@@ -281,6 +282,7 @@ public sealed class DeviceHost : IDisposable
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
         {
+            Ui.Invoke(Refresh);
             string printed;
             lock (_transcript) printed = _transcript.ToString(start, _transcript.Length - start);
             var screen = Ui.Invoke(ScreenText);

@@ -65,6 +65,7 @@ public sealed class DeviceHost : IDisposable
         var mauiApp = MauiProgram.CreateMauiApp();
         _context = new MauiContext(new AlertingServices(mauiApp.Services, ShowAlert));
         _app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+        _app.DescendantAdded += (_, e) => { if (e.Element is Page page) Attach(page); };
         _window = (Window)((IApplication)_app).CreateWindow(new ActivationState(_context));
         var handler = new StandInWindowHandler();
         handler.SetMauiContext(_context);
@@ -99,10 +100,7 @@ public sealed class DeviceHost : IDisposable
             page.SendDisappearing();
         foreach (var page in shown)
         {
-            foreach (var web in Descendants(page).OfType<WebView>().Where(w => w.Handler is null))
-                Attach(web, new StandInWebViewHandler());
-            if (page.Handler is null)
-                Attach(page, new StandInViewHandler());
+            Attach(page);
             page.SendAppearing();
         }
 
@@ -112,6 +110,15 @@ public sealed class DeviceHost : IDisposable
         if (changed)
             _output(ScreenText());
         return changed;
+    }
+
+    /// <summary>The platform makes a page's views when the page is pushed, before it is navigated to.</summary>
+    private void Attach(Page page)
+    {
+        foreach (var web in Descendants(page).OfType<WebView>().Where(w => w.Handler is null))
+            Attach(web, new StandInWebViewHandler());
+        if (page.Handler is null)
+            Attach(page, new StandInViewHandler());
     }
 
     private void Attach(VisualElement element, IViewHandler handler)
@@ -308,10 +315,14 @@ public sealed class DeviceHost : IDisposable
         return Task.FromResult(true);
     }
 
+    /// <summary>
+    /// The app's process ends: its pages disappear (so they leave the app's static events) and the
+    /// screen stops; the UI thread stays, idle, for work still posted to it.
+    /// </summary>
     public void Dispose()
     {
         _refresh.Dispose();
-        Ui.Stop();
+        Ui.Invoke(() => _shown.All(page => { page.SendDisappearing(); return true; }));
     }
 
     private static void SetStatic(Type type, string method, params object[] args) =>

@@ -53,8 +53,6 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
         return done.Task.GetAwaiter().GetResult();
     }
 
-    public void Stop() => _queue.CompleteAdding();
-
     private void Run()
     {
         SetSynchronizationContext(this);

@@ -75,7 +75,7 @@ public sealed class AppHarness : IAsyncDisposable
     public void Run(params string[] commands)
     {
         foreach (var command in commands)
-            Assert.True(Device.Execute(command), $"'{command}' failed:\n{Device.Transcript()}");
+            Assert.True(Device.Execute(command), $"'{command}' failed:\n{Device.Transcript()}\n{Mobile.Services.AuthDiagnosticLog.GetText()}");
     }
 
     public string Screen() => Device.Ui.Invoke(Device.ScreenText);

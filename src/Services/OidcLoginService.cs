@@ -152,6 +152,11 @@ public sealed class OidcLoginService
             // callback that the poll picks up. Whichever finishes first wins.
             var winner = await Task.WhenAny(waitTask, PollStoredCallbackAsync(timeout.Token));
             var callbackUri = winner == waitTask ? await waitTask : await winner;
+            // The loser stops here, so a poll left running cannot take a later callback; the live
+            // callback's stored copy, which that poll would have taken, goes too.
+            timeout.Cancel();
+            if (winner == waitTask)
+                OidcCallbackBridge.ConsumePendingCallback();
             if (!OidcCallbackBridge.IsCallbackUri(callbackUri))
                 throw new InvalidOperationException("Beklenmeyen geri dönüş adresi.");
 

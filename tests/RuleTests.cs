@@ -73,6 +73,15 @@ public class RuleTests
     }
 
     [Fact]
+    public async Task SignIn_OffAndroid_GoesThroughWebAuthenticator()
+    {
+        await using var app = await AppHarness.StartAsync("mehmet@ornek.com.tr", DevicePlatform.iOS);
+        app.Run("tap Giriş", "tap Uygulamaya Giriş", "wait (AppWebPage)");
+        Assert.DoesNotContain("sistem tarayıcısı açılıyor", AuthDiagnosticLog.GetText());
+        Assert.DoesNotContain("Callback alındı", AuthDiagnosticLog.GetText());
+    }
+
+    [Fact]
     public async Task WorkspaceList_FallsBackPostGetCache_AndStopsAtUnauthorized()
     {
         await using var app = await AppHarness.SignedInAsync("ayse@ornek.com.tr", "(WorkspaceSelectPage)");

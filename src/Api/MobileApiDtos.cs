@@ -22,7 +22,7 @@ public static class MobileApiAuthHelper
 
     /// <summary>"AUTH" is the code that the server and the client itself give a 401.</summary>
     public static bool IsUnauthorized<T>(MobileApiResponse<T> response) =>
-        !response.Success && string.Equals(response.ErrorCode, "AUTH", StringComparison.OrdinalIgnoreCase);
+        !response.Success && response.ErrorCode == "AUTH";
 }
 
 public sealed class MobileOidcConfigDto

@@ -322,7 +322,11 @@ public sealed class DeviceHost : IDisposable
     public void Dispose()
     {
         _refresh.Dispose();
-        Ui.Invoke(() => _shown.All(page => { page.SendDisappearing(); return true; }));
+        Ui.Invoke(() =>
+        {
+            _shown.ForEach(page => page.SendDisappearing());
+            return true;
+        });
     }
 
     private static void SetStatic(Type type, string method, params object[] args) =>

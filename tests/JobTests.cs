@@ -138,7 +138,24 @@ public class JobTests
         Assert.Contains("[editor NarrationEditor] Arda Market", screen);
 
         app.Run("type AmountEntry 0", "tap Tahsilat fişini kaydet", "wait Geçerli tutar girin.",
-            "type AmountEntry 1250,5", "pick CashPicker 1", "tap Tahsilat fişini kaydet",
-            "wait Tahsilat oluşturuldu.\nFiş: THS-1-00001", "wait (WorkspaceSelectPage)");
+            "type AmountEntry 1.250", "pick CashPicker 1", "tap Tahsilat fişini kaydet",
+            "wait Tahsilat oluşturuldu.\nFiş: THS-1-00001\nTutar: 1,250.00 TL", "wait (WorkspaceSelectPage)");
+
+        // The server stores the next voucher but its answer is lost; saving again must not store a second one.
+        app.Fault = ctx =>
+        {
+            if (!ctx.Request.Path.Value!.EndsWith("/confirm"))
+                return null;
+            app.Fault = null;
+            using var http = new HttpClient();
+            var forward = new HttpRequestMessage(HttpMethod.Post, app.Url + ctx.Request.Path) { Content = new StreamContent(ctx.Request.Body) };
+            forward.Headers.TryAddWithoutValidation("Authorization", ctx.Request.Headers.Authorization.ToString());
+            forward.Content.Headers.ContentType = new("application/json");
+            http.SendAsync(forward).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+            return (504, new { success = false, errorCode = "TIMEOUT", errorMessage = "Zaman aşımı." });
+        };
+        app.Run("tap Makbuz tara", "wait (ReceiptScanPage)", "tap Fotoğraf çek / seç", "wait Alanları kontrol edip kaydedin.",
+            "tap Tahsilat fişini kaydet", "wait Zaman aşımı.", "tap Tahsilat fişini kaydet",
+            "wait Bu işlem daha önce kaydedilmiş.\nFiş: THS-1-00002", "wait (WorkspaceSelectPage)");
     }
 }

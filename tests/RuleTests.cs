@@ -34,19 +34,27 @@ public class RuleTests
         Assert.Equal("“10.0.0.5” adresine ulaşılamadı. Sunucu ayarlarından adresi doğrulayın.",
             MobileNetworkError.Format(new HttpRequestException("refused"), "http://10.0.0.5:5080"));
         Assert.StartsWith("Sunucuya ulaşılamadı.", MobileNetworkError.Format(new HttpRequestException("refused"), " "));
-        Assert.Equal("Connection refused", MobileNetworkError.Format(
+        Assert.StartsWith("Sunucuya ulaşılamadı.", MobileNetworkError.Format(
             new HttpRequestException("outer", new IOException("io", new System.Net.Sockets.SocketException(111)))));
+        Assert.StartsWith("Güvenli bağlantı (SSL) kurulamadı.", MobileNetworkError.Format(
+            new HttpRequestException("outer", new AuthenticationException("tls", new Exception("SSL connect error")))));
         Assert.Equal("boom", MobileNetworkError.Format(new InvalidOperationException("boom", new Exception("inner"))));
     }
 
     [Fact]
-    public async Task Callback_StateMismatchAndOAuthError_FailWithTheirMessage()
+    public async Task Callback_ReachesTheLatestWaiter_StateMismatchAndOAuthError_FailWithTheirMessage()
     {
         await using var app = await AppHarness.StartAsync();
         var login = app.Service<OidcLoginService>();
         OidcPkceStore.Save("verifier", "saved-state");
 
-        OidcCallbackBridge.TryComplete(new Uri("brisara://auth/callback?code=abc&state=other"));
+        using var earlier = new CancellationTokenSource();
+        _ = OidcCallbackBridge.WaitForCallbackAsync(earlier.Token);
+        var latest = OidcCallbackBridge.WaitForCallbackAsync(CancellationToken.None);
+        earlier.Cancel();
+        var link = new Uri("brisara://auth/callback?code=abc&state=other");
+        OidcCallbackBridge.TryComplete(link);
+        Assert.Equal(link, await latest);
         Assert.Equal((false, "Güvenlik doğrulaması başarısız (state)."), await login.TryCompletePendingCallbackAsync());
 
         OidcCallbackBridge.TryComplete(new Uri("brisara://auth/callback?code=abc&error=access_denied&error_description=Reddedildi&state=saved-state"));

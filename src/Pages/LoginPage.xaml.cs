@@ -154,11 +154,17 @@ public partial class LoginPage : ContentPage
         {
             Status.Text = ex.Message;
             // After an exception the callback may still have arrived, so one silent completion is
-            // attempted before giving up.
-            await Task.Delay(500);
-            if (await TrySilentPendingCompleteAsync())
+            // attempted before giving up; its own failure leaves the first message shown.
+            try
             {
-                await CloseAndContinueAsync();
+                await Task.Delay(500);
+                if (await TrySilentPendingCompleteAsync())
+                {
+                    await CloseAndContinueAsync();
+                }
+            }
+            catch (Exception)
+            {
             }
         }
         finally

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using BrisaRa.Mobile.Api.Receipts;
 using BrisaRa.Mobile.Services;
 
@@ -8,6 +9,7 @@ public partial class ReceiptScanPage
 {
     private readonly BrisaRaMobileApiClient _api;
     private ReceiptScanPreviewDto? _preview;
+    private string _idempotencyKey = "";
 
     public ReceiptScanPage(BrisaRaMobileApiClient api)
     {
@@ -55,6 +57,8 @@ public partial class ReceiptScanPage
             }
 
             _preview = scan.Data;
+            // One key per scanned receipt, so a save retried after a lost answer is not stored twice.
+            _idempotencyKey = Guid.NewGuid().ToString("N");
             BindPreview(_preview);
             PreviewFrame.IsVisible = true;
             StatusLabel.Text = "Alanları kontrol edip kaydedin.";
@@ -90,10 +94,14 @@ public partial class ReceiptScanPage
             return;
         }
 
-        // Commas become dots before an invariant parse, so "1.234,50" turns into "1.234.50" and
-        // fails, and NumberStyles.Any also lets through thousands separators and currency signs.
+        // Dots that group thousands the Turkish way ("1.250", "1.234,50") are dropped, then commas
+        // become dots before an invariant parse, which also reads the "1250.5" that BindPreview
+        // writes. NumberStyles.Any also lets through currency signs.
         // Zero and negative amounts are rejected.
-        if (!decimal.TryParse(AmountEntry.Text?.Replace(',', '.'), NumberStyles.Any,
+        var text = AmountEntry.Text?.Trim();
+        if (text is not null && Regex.IsMatch(text, @"^\d{1,3}(\.\d{3})+(,\d+)?$"))
+            text = text.Replace(".", "");
+        if (!decimal.TryParse(text?.Replace(',', '.'), NumberStyles.Any,
                 CultureInfo.InvariantCulture, out var amount) || amount <= 0)
         {
             await DisplayAlert("Eksik", "Geçerli tutar girin.", "Tamam");
@@ -111,7 +119,7 @@ public partial class ReceiptScanPage
             Amount = amount,
             Date = DatePicker.Date,
             Narration = NarrationEditor.Text,
-            IdempotencyKey = Guid.NewGuid().ToString("N"),
+            IdempotencyKey = _idempotencyKey,
         };
 
         try
@@ -129,6 +137,10 @@ public partial class ReceiptScanPage
                 : $"Tahsilat oluşturuldu.\nFiş: {response.Data.VoucherNo}\nTutar: {response.Data.Amount:N2} TL";
             await DisplayAlert("Tamam", msg, "Kapat");
             await Navigation.PopAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = ex.Message;
         }
         finally
         {

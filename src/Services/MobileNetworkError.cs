@@ -9,7 +9,7 @@ internal static class MobileNetworkError
 {
 	/// <summary>
 	/// Returns a user-facing Turkish message; unrecognised exception types fall through to the
-	/// innermost exception's own Message.
+	/// unwrapped exception's own Message.
 	/// </summary>
 	public static string Format(Exception ex, string? serverUrl = null)
 	{
@@ -40,9 +40,10 @@ internal static class MobileNetworkError
 
 	private static Exception Unwrap(Exception ex)
 	{
-		// Only unwraps through HTTP, IO and authentication wrappers, so the innermost meaningful
-		// cause decides the message.
-		while (ex.InnerException != null && ex is HttpRequestException or IOException or AuthenticationException)
+		// Only unwraps through HTTP, IO and authentication wrappers, and only into a cause that a
+		// branch above knows, so a socket or platform error under them leaves the wrapper to decide.
+		while (ex.InnerException is HttpRequestException or AuthenticationException or OperationCanceledException
+		       && ex is HttpRequestException or IOException or AuthenticationException)
 			ex = ex.InnerException;
 		return ex;
 	}

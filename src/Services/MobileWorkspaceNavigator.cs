@@ -61,9 +61,10 @@ public sealed class MobileWorkspaceNavigator
         if (!_session.IsLoggedIn)
             return false;
 
-        // A token that cannot be made valid stops here, before any workspace request, so the user
-        // is asked to sign in again.
-        if (!await _sessionCoordinator.EnsureAccessTokenValidAsync(ct))
+        // A token that the server refused ends the session and stops here, before any workspace
+        // request, so the user is asked to sign in again; a check that only failed (offline, server
+        // error) keeps the session and goes on to the list, whose cache serves when offline.
+        if (!await _sessionCoordinator.EnsureAccessTokenValidAsync(ct) && !_session.IsLoggedIn)
         {
             var sessionPage = GetHostPage(navigation);
             if (sessionPage is not null)

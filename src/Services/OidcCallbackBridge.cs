@@ -23,9 +23,10 @@ public static class OidcCallbackBridge
     {
         // Each call replaces any earlier waiter, so only the latest sign-in attempt receives the
         // callback. Continuations run asynchronously so the completer's thread is not hijacked.
-        _pending = new TaskCompletionSource<Uri>(TaskCreationOptions.RunContinuationsAsynchronously);
-        ct.Register(() => _pending?.TrySetCanceled(ct));
-        return _pending.Task;
+        // The token cancels only its own waiter, never a later attempt's.
+        var pending = _pending = new TaskCompletionSource<Uri>(TaskCreationOptions.RunContinuationsAsynchronously);
+        ct.Register(() => pending.TrySetCanceled(ct));
+        return pending.Task;
     }
 
     public static void CancelPending()

@@ -9,7 +9,6 @@ public partial class ReceiptScanPage
 {
     private readonly BrisaRaMobileApiClient _api;
     private ReceiptScanPreviewDto? _preview;
-    private string _idempotencyKey = "";
 
     public ReceiptScanPage(BrisaRaMobileApiClient api)
     {
@@ -57,8 +56,6 @@ public partial class ReceiptScanPage
             }
 
             _preview = scan.Data;
-            // One key per scanned receipt, so a save retried after a lost answer is not stored twice.
-            _idempotencyKey = Guid.NewGuid().ToString("N");
             BindPreview(_preview);
             PreviewFrame.IsVisible = true;
             StatusLabel.Text = "Alanları kontrol edip kaydedin.";
@@ -119,7 +116,8 @@ public partial class ReceiptScanPage
             Amount = amount,
             Date = DatePicker.Date,
             Narration = NarrationEditor.Text,
-            IdempotencyKey = _idempotencyKey,
+            // One key per scanned receipt, so a save retried after a lost answer is not stored twice.
+            IdempotencyKey = _preview.ScanId.ToString("N"),
         };
 
         try

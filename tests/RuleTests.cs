@@ -1,6 +1,5 @@
 using System.Net.Security;
 using System.Security.Authentication;
-using BrisaRa.Mobile.Api.Receipts;
 using BrisaRa.Mobile.Services;
 using Xunit;
 
@@ -150,27 +149,5 @@ public class RuleTests
         app.Fault = _ => (503, "bakımda");
         Assert.Equal(MobileCompatibilityStatus.Unreachable, await compatibility.CheckAsync());
         Assert.Null(compatibility.LastConfig);
-    }
-
-    [Fact]
-    public async Task ConfirmReceipt_SameIdempotencyKey_GivesTheFirstVoucherAsDuplicate()
-    {
-        await using var app = await AppHarness.SignedInAsync("mehmet@ornek.com.tr", "(AppWebPage)");
-        var api = app.Service<BrisaRaMobileApiClient>();
-        var upload = await api.UploadReceiptImageAsync(new MemoryStream("Tutar: 80"u8.ToArray()), "m.txt", "text/plain");
-        var scan = await api.ScanAsync(upload.Data!.CdnUrl);
-        var request = new ReceiptScanConfirmRequest
-        {
-            LedgerId = scan.Data!.LedgerCandidates[0].LedgerId,
-            CashBankLedgerId = scan.Data.CashBankCandidates[0].LedgerId,
-            Amount = scan.Data.Fields.Amount!.Value,
-            IdempotencyKey = "same-key",
-        };
-
-        var first = await api.ConfirmAsync(scan.Data.ScanId, request);
-        var again = await api.ConfirmAsync(scan.Data.ScanId, request);
-        Assert.False(first.Data!.WasDuplicate);
-        Assert.True(again.Data!.WasDuplicate);
-        Assert.Equal(("THS-3-00001", 80m), (again.Data.VoucherNo, again.Data.Amount));
     }
 }

@@ -151,7 +151,7 @@ public sealed class OidcLoginService
             // The callback can arrive through the bridge's live wait or through the stored
             // callback that the poll picks up. Whichever finishes first wins.
             var winner = await Task.WhenAny(waitTask, PollStoredCallbackAsync(timeout.Token));
-            var callbackUri = winner == waitTask ? await waitTask : await winner;
+            var callbackUri = await winner;
             // The loser stops here, so a poll left running cannot take a later callback; the live
             // callback's stored copy, which that poll would have taken, goes too.
             timeout.Cancel();
@@ -174,7 +174,7 @@ public sealed class OidcLoginService
             }
 
             throw new InvalidOperationException(
-                "Giriş tamamlanmadı. Google girişinden sonra 'BrisaRa\'ye dön' veya bildirime dokunun. OnePlus\'ta son uygulamalar listesinden BrisaRa\'yi seçmeyi deneyin.");
+                "Giriş tamamlanmadı. Google girişinden sonra 'BrisaRa'ye dön' veya bildirime dokunun. OnePlus'ta son uygulamalar listesinden BrisaRa'yi seçmeyi deneyin.");
         }
     }
 

@@ -43,11 +43,11 @@ public static class OidcCallbackBridge
         // Stored before completing the waiter, so the callback survives even if the process dies
         // right after.
         Microsoft.Maui.Storage.Preferences.Default.Set(PendingCallbackKey, uri!.ToString());
-        AuthDiagnosticLog.Info($"Callback alındı: {uri!.Host}{uri.AbsolutePath} (code var mı: {uri.Query.Contains("code=", StringComparison.OrdinalIgnoreCase)})");
+        AuthDiagnosticLog.Info($"Callback alındı: {uri.Host}{uri.AbsolutePath} (code var mı: {uri.Query.Contains("code=", StringComparison.OrdinalIgnoreCase)})");
 
         if (_pending is not null)
         {
-            _pending.TrySetResult(uri!);
+            _pending.TrySetResult(uri);
             _pending = null;
             CallbackReceived?.Invoke();
             return true;

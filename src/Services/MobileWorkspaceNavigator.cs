@@ -120,7 +120,7 @@ public sealed class MobileWorkspaceNavigator
         if (!string.IsNullOrWhiteSpace(_session.AccessToken))
         {
             AuthDiagnosticLog.Info("Paket listesi: POST auth/workspaces…");
-            var response = await _api.PostWorkspacesAsync(_session.AccessToken!, ct);
+            var response = await _api.PostWorkspacesAsync(_session.AccessToken, ct);
             lastFailure = response;
             if (response.Success && response.Data is { Count: > 0 })
             {

@@ -291,7 +291,7 @@ public sealed class OidcLoginService
         var tokenResponse = await _api.ExchangeTokenAsync(new MobileTokenExchangeRequest
         {
             Code = code,
-            CodeVerifier = storedVerifier!,
+            CodeVerifier = storedVerifier,
             RedirectUri = redirectUri
         }, ct);
 
@@ -359,7 +359,7 @@ public sealed class OidcLoginService
         }
         else
         {
-            AuthDiagnosticLog.Info($"Token ile {token.Workspaces!.Count} paket geldi.");
+            AuthDiagnosticLog.Info($"Token ile {token.Workspaces.Count} paket geldi.");
         }
 
         // The PKCE data is cleared only after a successful exchange. Earlier failures keep it, so

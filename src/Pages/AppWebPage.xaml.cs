@@ -1,7 +1,5 @@
-using Android.Webkit;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Handlers;
 
 namespace BrisaRa.Mobile.Pages;
 

@@ -1,5 +1,3 @@
-using BrisaRa.Mobile.Api;
-
 namespace BrisaRa.Mobile.Services;
 
 /// <summary>Mobil parity durumu.</summary>

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Net.Security;
 using System.Security.Authentication;
 
 namespace BrisaRa.Mobile.Services;
